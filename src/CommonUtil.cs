@@ -42,8 +42,7 @@ namespace HPSFReport
         {
             get
             {
-                string path = Path.GetPathRoot(Environment.SystemDirectory) + @"\windows\syswow64\notepad.exe";
-                return File.Exists(path);
+                return Program.is64BitSystem();
             }
         }
 
