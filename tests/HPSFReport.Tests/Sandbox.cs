@@ -85,6 +85,7 @@ namespace HPSFReport.Tests
         public readonly string Root = Path.Combine(Path.GetTempPath(), "hpsfreport-" + Guid.NewGuid().ToString("N"));
         public readonly ReportServer Server = new ReportServer();
         public string Proxy;
+        private bool inProcess;
 
         public Sandbox()
         {
@@ -108,6 +109,18 @@ namespace HPSFReport.Tests
             ["TMPDIR"] = Path.Combine(Root, "tmp"),
             ["http_proxy"] = Proxy,
         };
+
+        /// <summary>
+        /// Points this test process's own registry (once, before its first use) and web proxy at the sandbox, for calls made in process.
+        /// </summary>
+        public Sandbox InProcess()
+        {
+            if (System.Environment.GetEnvironmentVariable("MONO_REGISTRY_PATH") == null)
+                System.Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Path.GetTempPath(), "hpsfreport-registry"));
+            WebRequest.DefaultWebProxy = new WebProxy(Proxy);
+            inProcess = true;
+            return this;
+        }
 
         /// <summary>Starts HPSFReport.exe with mono as the support assistant does, and waits for it.</summary>
         public void Run(params string[] args)
@@ -165,12 +178,17 @@ namespace HPSFReport.Tests
                 if (Directory.Exists(dir))
                     Directory.Delete(dir, true);
             File.Delete(TaskFile);
+            if (Directory.Exists("/usr/share/Tasks") && !Directory.EnumerateFileSystemEntries("/usr/share/Tasks").Any())
+                Directory.Delete("/usr/share/Tasks");
         }
 
         public void Dispose()
         {
             Server.Dispose();
             Clean();
+            if (inProcess)
+                foreach (string key in new[] { "HARDWARE", "Software" })
+                    Microsoft.Win32.Registry.LocalMachine.DeleteSubKeyTree(key, false);
             Directory.Delete(Root, true);
         }
     }
