@@ -78,6 +78,7 @@ namespace HPSFReport
                         DebugLog.LogDebugMessage(ex.Message, DebugLog.IndentType.None);
                 }
 
+                string strCeementPath = getCeementFile();
                 try
                 {
                     CeeProcessor processor = new CeeProcessor();
@@ -91,7 +92,6 @@ namespace HPSFReport
                 { }
 
                 //launch ceement after sending report
-                string strCeementPath = getCeementFile();
                 if (File.Exists(strCeementPath) && WinTrust.VerifyHPSignature(strCeementPath))
                 {
 
