@@ -128,10 +128,10 @@ namespace HPSFReport.Tests
             Start("mono", "\"" + Path.Combine(Bin, "HPSFReport.exe") + "\" " + string.Join(" ", args));
         }
 
-        public void Start(string program, string arguments)
+        public void Start(string program, string arguments, Dictionary<string, string> environment = null)
         {
             var info = new ProcessStartInfo(program, arguments) { UseShellExecute = false };
-            foreach (var pair in Environment)
+            foreach (var pair in environment ?? Environment)
                 info.EnvironmentVariables[pair.Key] = pair.Value;
             using (Process process = Process.Start(info))
             {
@@ -174,7 +174,7 @@ namespace HPSFReport.Tests
 
         private static void Clean()
         {
-            foreach (string dir in new[] { "/usr/share/Hewlett-Calmelix", "/usr/share/MellaDor" })
+            foreach (string dir in new[] { "/usr/share/Hewlett-Calmelix", "/usr/share/MellaDor", "/MellaDor" })
                 if (Directory.Exists(dir))
                     Directory.Delete(dir, true);
             File.Delete(TaskFile);
