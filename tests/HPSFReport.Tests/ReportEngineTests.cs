@@ -68,7 +68,7 @@ namespace HPSFReport.Tests
         [Fact]
         public void EachReportKeepsTheDailySendTask()
         {
-            using (var box = new Sandbox().InProcess())
+            using (new Sandbox().InProcess())
             {
                 var manager = new TaskScheduleManager();
                 manager.createTask(true, TaskName, TaskName, "2026-01-01T06:00:00", 1, TaskTriggerType.Daily, "/opt/Other.exe", "/send");

@@ -97,7 +97,6 @@ namespace HPSFReport.Tests
         public string Config => Path.Combine(Root, "config");
         public string ProgramFiles => Path.Combine(Root, "programs");
         public string CeeDir => Path.Combine(Config, "Hewlett-Calmelix/IXVEVO Support Framework/cee");
-        public string Log => File.ReadAllText(Path.Combine(Root, "tmp", "HPSFReport.log"));
 
         public Dictionary<string, string> Environment => new Dictionary<string, string>
         {
