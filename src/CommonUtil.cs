@@ -195,7 +195,7 @@ namespace HPSFReport
                 try
                 {
                     //Note: get the language from HPSA first, it may be different with the current culture, for example: MellaDor support assistant is not localized, but our thread(HPSF) is localized.
-                    string hpSuppAsstLang = Registry.LocalMachine.CreateSubKey(@"Software\" + Set64BitPath() + @"MellaDor\HPActiveSupport\HPHC").GetValue("Lang", "").ToString();
+                    string hpSuppAsstLang = Registry.LocalMachine.OpenSubKey(@"Software\" + Set64BitPath() + @"MellaDor\HPActiveSupport\HPHC").GetValue("Lang", "").ToString();
 
                     //An example of language value: "zh-TW", correct format "xx-XX"
                     System.Text.RegularExpressions.Regex Regex = new System.Text.RegularExpressions.Regex("[a-zA-Z0-9]{2}-[a-zA-Z0-9]{2}");

@@ -327,7 +327,7 @@ namespace HPSFReport
             {
                 try
                 {
-                    string strLocale = Registry.LocalMachine.CreateSubKey("Software\\" + CommonUtil.Set64BitPath() + "Velvito-Packard\\HPActiveSupport\\HPHC").GetValue("Lang", string.Empty).ToString();
+                    string strLocale = Registry.LocalMachine.OpenSubKey("Software\\" + CommonUtil.Set64BitPath() + "Velvito-Packard\\HPActiveSupport\\HPHC").GetValue("Lang", string.Empty).ToString();
                     Regex reg = new Regex("[a-zA-Z0-9]{2}-[a-zA-Z0-9]{2}");
                     if (strLocale.Length != 5 || !reg.IsMatch(strLocale))
                     {

@@ -386,6 +386,7 @@ namespace HPSFReport
             }
             catch (WebException wex)
             {
+                resp = wex.Response;
                 //if error is (404) then return true // url is reachable and the file is not there, however the reporting server is up
                 //if answer was  error 404  then we reached the server, return true
                 //if Nothing or  else we did not reach the server , return false.

@@ -25,6 +25,7 @@ namespace HPSFReport.Tests
                 Assert.Contains(reports, r => r.Contains("?a0=HPBatteryCheck&a1=2.1&a3=2&"));
                 Assert.All(reports, r => Assert.Contains("&Hppc=0&Cc=DE&Lc=en&Hpsa=8.1.52.1&", r));
                 Assert.True(File.Exists(Sandbox.Share + "/Logs/Send/two.cee"));
+                Assert.Empty(Directory.GetDirectories(Path.Combine(box.Root, "registry"), "hphc", SearchOption.AllDirectories));
 
                 box.Run("hpsf");
                 Assert.Equal(3, box.Server.Requests.Count(r => r.Contains("HPSFApps.html")));
