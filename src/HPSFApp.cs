@@ -143,11 +143,11 @@ namespace HPSFReport
                         osArch = osArch.Substring(0, 2);
                     osVersion += osArch;
 
-                    retString = (osVersion);
+                    retString = osVersion;
                 }
                 catch
                 {
-                    retString = ("err");
+                    retString = "err";
                 }
                 finally
                 {

@@ -30,7 +30,7 @@ namespace HPSFReport
                 CommonUtil.IsDebugLogInited = true;
                 if (DebugLog.IsDebug)
                 {
-                    DebugLog.LogDebugMessage("============Begin " + Application.ProductName + " v" + Application.ProductVersion.ToString() + "============"
+                    DebugLog.LogDebugMessage("============Begin " + Application.ProductName + " v" + Application.ProductVersion + "============"
                         , DebugLog.IndentType.None);
                 }
 

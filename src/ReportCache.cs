@@ -137,7 +137,7 @@ namespace HPSFReport
             {
                 if (xdoc != null)
                 {
-                    IEnumerable<XElement> configInfos = xdoc.Root.Elements("HPSFApplication").Select(el => el);
+                    IEnumerable<XElement> configInfos = xdoc.Root.Elements("HPSFApplication");
                     List<XElement> configinfos;
                     try
                     {
@@ -237,7 +237,7 @@ namespace HPSFReport
         {
             try
             {
-                return (double)(double)element;
+                return (double)element;
             }
             catch
             {

@@ -12,7 +12,7 @@ namespace HPSFReport.Report_Cache
             {
                 if (Thread.CurrentThread.CurrentCulture.ToString().StartsWith("ar"))
                 {
-                    DateTime myDate = Convert.ToDateTime(DateTime.Now);
+                    DateTime myDate = DateTime.Now;
                     DateTimeFormatInfo formatInfo = new CultureInfo("en-US", false).DateTimeFormat;
                     DateTime date = new DateTime(myDate.Year, myDate.Month, myDate.Day, myDate.Hour, myDate.Minute, myDate.Second);
                     return Convert.ToDateTime(date, formatInfo);
