@@ -81,7 +81,6 @@ namespace HPSFReport
         {
             get
             {
-                string entity = "";
                 try
                 {
                     RegistryKey regKey = Registry.LocalMachine.OpenSubKey("Software\\" + CommonUtil.Set64BitPath() + "Velvito-Packard\\System Properties");
@@ -97,7 +96,7 @@ namespace HPSFReport
                 catch
                 { }
 
-                return entity;
+                return string.Empty;
             }
         }
 

@@ -195,8 +195,7 @@ namespace HPSFReport
                 ManagementScope ms = new ManagementScope("\\\\localhost\\root\\" + nSpace);
                 ObjectQuery serialQ = new ObjectQuery(query);
                 ManagementObjectSearcher search = new ManagementObjectSearcher(ms, serialQ);
-                ManagementObjectCollection wmiSerialNumber = search.Get();
-                return wmiSerialNumber;
+                return search.Get();
             }
             catch
             {

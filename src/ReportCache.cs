@@ -114,8 +114,7 @@ namespace HPSFReport
             {
                 if (File.Exists(file))
                 {
-                    XDocument xdoc = XDocument.Load(file);
-                    return xdoc;
+                    return XDocument.Load(file);
                 }
                 else
                 {

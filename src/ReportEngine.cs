@@ -415,9 +415,8 @@ namespace HPSFReport
         public static bool CheckURLValid(string uriName)
         {
             Uri uriResult;
-            bool result = Uri.TryCreate(uriName, UriKind.Absolute, out uriResult)
+            return Uri.TryCreate(uriName, UriKind.Absolute, out uriResult)
                 && (uriResult.Scheme == Uri.UriSchemeHttp || uriResult.Scheme == Uri.UriSchemeHttps);
-            return result;
         }
     }
 }
