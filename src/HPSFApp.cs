@@ -36,9 +36,9 @@ namespace HPSFReport
                 }
 
                 string isHpPc = IsHPMachine ? "1" : "0";
-                string uiLanguge = UILanguage.Substring(0, 2).ToLowerInvariant();
+                string uiLanguage = UILanguage.Substring(0, 2).ToLowerInvariant();
                 string uiCountry = UILanguage.Substring(3).ToLowerInvariant();
-                string uiLanguageLocale = uiLanguge;
+                string uiLanguageLocale = uiLanguage;
                 if (uiCountry != null)
                 {
                     switch (uiCountry)
@@ -255,10 +255,10 @@ namespace HPSFReport
         {
             get
             {
-                RegistryKey regHPSFLog = Registry.LocalMachine.OpenSubKey("Software\\" + CommonUtil.Set64BitPath() + "Velvito-Packard\\HPSATest");
-                if (regHPSFLog != null && regHPSFLog.GetValue("IsHPPC") != null)
+                RegistryKey regHPSATest = Registry.LocalMachine.OpenSubKey("Software\\" + CommonUtil.Set64BitPath() + "Velvito-Packard\\HPSATest");
+                if (regHPSATest != null && regHPSATest.GetValue("IsHPPC") != null)
                 {
-                    string strFlag = regHPSFLog.GetValue("IsHPPC").ToString();
+                    string strFlag = regHPSATest.GetValue("IsHPPC").ToString();
                     if (String.Compare(strFlag, "false", true) == 0)
                     {
                         return false;

@@ -193,8 +193,8 @@ namespace HPSFReport
             try
             {
                 ManagementScope ms = new ManagementScope("\\\\localhost\\root\\" + nSpace);
-                ObjectQuery serialQ = new ObjectQuery(query);
-                ManagementObjectSearcher search = new ManagementObjectSearcher(ms, serialQ);
+                ObjectQuery objectQuery = new ObjectQuery(query);
+                ManagementObjectSearcher search = new ManagementObjectSearcher(ms, objectQuery);
                 return search.Get();
             }
             catch
@@ -211,8 +211,8 @@ namespace HPSFReport
             string UUID = "";
             try
             {
-                ManagementObjectCollection wmiSerialNumber = wmiCall("cimv2", "Select * from Win32_ComputerSystemProduct");
-                foreach (ManagementObject wmi in wmiSerialNumber)
+                ManagementObjectCollection wmiProducts = wmiCall("cimv2", "Select * from Win32_ComputerSystemProduct");
+                foreach (ManagementObject wmi in wmiProducts)
                 {
                     UUID = wmi["UUID"].ToString();
                 }

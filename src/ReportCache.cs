@@ -13,18 +13,18 @@ namespace HPSFReport
         string CacheFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Hewlett-Calmelix\IXVEVO Support Framework\Logs\Cache";
         string SendLogPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData) + @"\Hewlett-Calmelix\IXVEVO Support Framework\Logs\Send";
         List<Report_Cache.AppReportConfig> appconfigs=new List<Report_Cache.AppReportConfig>();
-        List<string> appinreportpogress=new List<string>();
+        List<string> appinreportprogress=new List<string>();
         public void CacheData()
         {
             try
             {
                 CreateCachefolder();
                 LoadConfigFile();
-                this.appinreportpogress.Clear();
+                this.appinreportprogress.Clear();
                 ProcessPendingReport();
                 if (appconfigs.Count > 0)
                 {
-                    ProcessCachegReports();
+                    ProcessCacheReports();
                 }
             }
             catch (Exception)
@@ -58,7 +58,7 @@ namespace HPSFReport
         /// <summary>
         /// Cache report xml if needed
         /// </summary>
-        private void ProcessCachegReports()
+        private void ProcessCacheReports()
         {            
             try
             {                
@@ -136,11 +136,11 @@ namespace HPSFReport
             {
                 if (xdoc != null)
                 {
-                    IEnumerable<XElement> configInfos = xdoc.Root.Elements("HPSFApplication");
+                    IEnumerable<XElement> configElements = xdoc.Root.Elements("HPSFApplication");
                     List<XElement> configinfos;
                     try
                     {
-                        configinfos = new List<XElement>(configInfos);
+                        configinfos = new List<XElement>(configElements);
 
                     }
                     catch
@@ -275,7 +275,7 @@ namespace HPSFReport
                         }
                         foreach (Report_Cache.AppReportConfig config in appconfigs)
                         {
-                            if (config.AppName.ToLower() == productname.ToLower()&&(!this.appinreportpogress.Contains(productname.ToLower())))
+                            if (config.AppName.ToLower() == productname.ToLower()&&(!this.appinreportprogress.Contains(productname.ToLower())))
                             {
                                 return config.AppName;
                             }
@@ -313,12 +313,12 @@ namespace HPSFReport
                             string appname = new DirectoryInfo(folder).Name;
                             if (appname.ToLower() == config.AppName.ToLower())
                             {
-                                DateTime createtime = Report_Cache.Utilities.ConverToEnUSDatetime(Directory.GetCreationTime(folder));
+                                DateTime createtime = Report_Cache.Utilities.ConvertToEnUSDatetime(Directory.GetCreationTime(folder));
 
                                 TimeSpan span = current.Subtract(createtime);
                                 if (span.Days > config.CacheDays)
                                 {
-                                    this.appinreportpogress.Add(config.AppName.ToLower());
+                                    this.appinreportprogress.Add(config.AppName.ToLower());
                                     AggregateReports(folder);
                                 }
                             }
@@ -347,10 +347,10 @@ namespace HPSFReport
                 else if (count < 95)
                 {
                     XDocument xtwo = GetXdocumentFromFile(file);
-                    XElement xstelment = xtwo.Root.Elements().ElementAt(3);
-                    xstelment.LastAttribute.Value = (count).ToString();
+                    XElement product = xtwo.Root.Elements().ElementAt(3);
+                    product.LastAttribute.Value = (count).ToString();
                     if (xdoc != null)
-                        xdoc.Root.Add(xstelment);
+                        xdoc.Root.Add(product);
                 }
                 count++;
 
@@ -364,8 +364,8 @@ namespace HPSFReport
                     Report_Cache.CRC32Util util = new Report_Cache.CRC32Util();
                     xdoc.Save(file);
                     Report_Cache.AppSecurity.AddFileSecurity(file, FileSystemRights.FullControl, AccessControlType.Allow);
-                    byte[] m = File.ReadAllBytes(file);
-                    Int64 crc = util.getCRC32(m);
+                    byte[] bytes = File.ReadAllBytes(file);
+                    Int64 crc = util.getCRC32(bytes);
                     if (SendReport(appname))
                     {
                         string targetfile = CeePath + "\\" + crc +".cee";

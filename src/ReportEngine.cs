@@ -192,7 +192,7 @@ namespace HPSFReport
 
             Thread sendReportThread = new Thread(new ParameterizedThreadStart(SendReport));
             sendReportThread.IsBackground = true;
-            Parameter para = new Parameter { htmlNanme = htmlName, query = query };
+            Parameter para = new Parameter { htmlName = htmlName, query = query };
             sendReportThread.Start(para);
         }
 
@@ -357,13 +357,13 @@ namespace HPSFReport
             Parameter reportPara = para as Parameter;
             if (reportPara != null)
             {
-                SendReport(reportPara.htmlNanme, reportPara.query);
+                SendReport(reportPara.htmlName, reportPara.query);
             }
         }
 
         private class Parameter
         {
-            public string htmlNanme { get; set; }
+            public string htmlName { get; set; }
             public object query { get; set; }
         }
 

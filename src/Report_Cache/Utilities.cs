@@ -27,7 +27,7 @@ namespace HPSFReport.Report_Cache
                 return Convert.ToDateTime(DateTime.Now, new CultureInfo("en-US"));
             }
         }
-        public static DateTime ConverToEnUSDatetime(DateTime time)
+        public static DateTime ConvertToEnUSDatetime(DateTime time)
         {            
             try
             {
